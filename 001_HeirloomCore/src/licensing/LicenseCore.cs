@@ -107,6 +107,8 @@ public sealed class LicenseService : IDisposable
     public void Dispose() => _timer?.Dispose();
 }
 
+public enum LicenseMode { Trial, Grace, Licensed, ReadOnly }
+public interface ITrialStore { ClockRecord? Read(); void Write(ClockRecord value); }
 public sealed record LicenseState(LicenseMode Mode, string Status, int DaysLeft = 0) { public bool CanWrite => Mode != LicenseMode.ReadOnly; }
 public sealed class SavedLicense { public ClockRecord? Clock { get; set; } public string? Key { get; set; } public string? Token { get; set; } }
 public sealed record ActivatedPc(string Machine, string Name);

@@ -38,8 +38,9 @@ public sealed class ImportPipeline
     /// Import a set of file/folder paths. Files are added several at a time (half the cores, at
     /// least two); each new item is queued for recognition.
     /// </summary>
-    public async Task<IReadOnlyList<long>> AddAsync(IEnumerable<string> roots, CancellationToken ct = default, bool respectRemoved = false)
+    public async Task<IReadOnlyList<long>> AddAsync(IEnumerable<string> roots, CancellationToken ct = default, bool respectRemoved = false, bool skipWhenLocked = false)
     {
+        if (skipWhenLocked && !LicenseAccess.Allowed) return Array.Empty<long>();
         LicenseAccess.RequireWrite();
         var files = new List<(string Path, bool RespectRemoved)>();
         Report(ImportPhase.Scanning);

@@ -92,3 +92,26 @@ public sealed class Translation
     public string SourceHash { get; set; } = "";
     public DateTime UpdatedUtc { get; set; }
 }
+
+/// <summary>What a scan shows. Stored as an integer.</summary>
+public enum ItemKind
+{
+    Unknown = 0,
+    Letter,
+    Photo,
+    PhotoBack,
+    Document,
+    Card,
+    Newspaper,
+    Other
+}
+
+/// <summary>Where a scan stands in being read. Stored as an integer.</summary>
+public enum OcrStatus
+{
+    Pending = 0,
+    Running = 1,
+    Done = 2,
+    Failed = 3,
+    Skipped = 4
+}

@@ -285,3 +285,13 @@ public static class FolderRelinker
         return common.Length > 0 ? common : (list[0]);
     }
 }
+
+/// <summary>The scans whose files are gone, grouped by the folder to look for.</summary>
+public sealed record MissingScansReport(int TotalMissing, IReadOnlyList<MissingFolderGroup> Groups, IReadOnlySet<long> MissingItemIds)
+{
+    public static MissingScansReport None { get; } = new(0, Array.Empty<MissingFolderGroup>(), new HashSet<long>());
+}
+
+public sealed record MissingFolderGroup(string Folder, int Count, IReadOnlyList<ArchiveItem> Items);
+
+public sealed record RelinkResult(int Relinked, int StillMissing, IReadOnlyList<(string From, string To)> Relocations);

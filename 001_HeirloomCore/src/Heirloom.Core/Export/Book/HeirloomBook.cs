@@ -27,3 +27,15 @@ public sealed record KeepsakeSummary(
     int Entries,
     long Bytes,
     IReadOnlyList<string> Layout);
+
+public enum KeepsakePageSize
+{
+    A4,
+    Letter
+}
+
+public enum KeepsakeOrder
+{
+    AsSelected,
+    Chronological
+}
