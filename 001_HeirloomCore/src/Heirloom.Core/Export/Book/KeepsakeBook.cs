@@ -75,7 +75,7 @@ public static class KeepsakeBook
     throw new InvalidOperationException("Couldn't find a font to set the book in. Windows' own Georgia or Times New Roman font is missing.");
   }
 
-  public delegate byte[] ImageLoader(string path, int longEdge);
+  public delegate byte[]? ImageLoader(string path, int longEdge);
 
   public static KeepsakeSummary Make(
     Catalog.Catalog catalog, IReadOnlyList<long> itemIds, KeepsakeOptions options, string path,
