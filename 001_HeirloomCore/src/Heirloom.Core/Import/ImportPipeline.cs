@@ -276,12 +276,14 @@ public sealed class ImportPipeline
                 Report(ImportPhase.Recognizing, 0, _queued, current.FileName, result.Error);
                 return;
             }
-            _catalog.SaveRecognizedText(itemId, result.Text, result.Engine, result.AverageConfidence);
+            _catalog.SaveRecognizedText(itemId, result.Text, result.Engine, result.AverageConfidence,
+                result.Uncertain.Count > 0 ? System.Text.Json.JsonSerializer.Serialize(result.Uncertain) : "", false);
 
             // an unclassified scan with almost no text on it is a photo
             if (item.Kind == ItemKind.Unknown && result.Text.Count(char.IsLetter) < 12)
             {
                 item.Kind = ItemKind.Photo;
+                item.OcrStatus = OcrStatus.Done;   // read before the text was saved
                 _catalog.UpdateItem(item);
             }
 
