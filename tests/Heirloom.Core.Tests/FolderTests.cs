@@ -6,24 +6,15 @@ namespace Heirloom.Core.Tests;
 
 public class FolderTests
 {
-    private static long AddScan(TestRoot root, Catalog.Catalog catalog, string name)
-    {
-        var path = root.File(name, "scan of " + Path.GetFileName(name));
-        return catalog.AddItem(new ArchiveItem
-        {
-            Path = path, FileName = Path.GetFileName(path), Sha256 = ImageTools.Sha256Of(path), FileSize = new FileInfo(path).Length
-        });
-    }
-
     [Fact]
     public void Moved_scans_are_grouped_and_found_by_mirror_and_by_name()
     {
         using var root = new TestRoot();
         var catalog = root.OpenCatalog();
-        var a = AddScan(root, catalog, "old/letters/a.jpg");
-        var b = AddScan(root, catalog, "old/photos/b.jpg");
-        var c = AddScan(root, catalog, "loose/c.jpg");
-        AddScan(root, catalog, "kept/d.jpg");
+        var a = root.AddScan(catalog, "old/letters/a.jpg");
+        var b = root.AddScan(catalog, "old/photos/b.jpg");
+        var c = root.AddScan(catalog, "loose/c.jpg");
+        root.AddScan(catalog, "kept/d.jpg");
         Directory.Move(Path.Combine(root.Dir, "old"), Path.Combine(root.Dir, "new"));
         Directory.CreateDirectory(Path.Combine(root.Dir, "new/deep/er"));
         File.Move(Path.Combine(root.Dir, "loose/c.jpg"), Path.Combine(root.Dir, "new/deep/er/c.jpg"));
@@ -81,7 +72,7 @@ public class FolderTests
     {
         using var root = new TestRoot();
         var catalog = root.OpenCatalog();
-        var id = AddScan(root, catalog, "scans/a.jpg");
+        var id = root.AddScan(catalog, "scans/a.jpg");
         File.WriteAllText(FolderWatcher.FilePath, $"[\"{Path.Combine(root.Dir, "scans")}\"]");
         var pipeline = new ImportPipeline(catalog, ScriptedEngine.Reading("Dear Anna"));
         pipeline.StartOcrWorker();

@@ -7,16 +7,6 @@ namespace Heirloom.Core.Tests;
 
 public class ImportPipelineTests
 {
-    private static long AddScan(TestRoot root, Catalog.Catalog catalog, string name, ItemKind kind = ItemKind.Unknown, OcrStatus status = OcrStatus.Pending)
-    {
-        var path = root.File(name, "scan of " + name);
-        return catalog.AddItem(new ArchiveItem
-        {
-            Path = path, FileName = Path.GetFileName(path), Kind = kind, OcrStatus = status,
-            Sha256 = ImageTools.Sha256Of(path), FileSize = new FileInfo(path).Length
-        });
-    }
-
     [Fact]
     public void Titles_and_kinds_come_from_file_names()
     {
@@ -37,9 +27,9 @@ public class ImportPipelineTests
     {
         using var root = new TestRoot();
         var catalog = root.OpenCatalog();
-        var removed = AddScan(root, catalog, "box/removed.jpg");
+        var removed = root.AddScan(catalog, "box/removed.jpg");
         catalog.RemoveItems([removed]);
-        AddScan(root, catalog, "box/known.jpg", status: OcrStatus.Done);
+        root.AddScan(catalog, "box/known.jpg", status: OcrStatus.Done);
         root.File("box/sub/copy of known.JPG", "scan of box/known.jpg");
         root.File("box/notes.txt");
         var pipeline = new ImportPipeline(catalog, ScriptedEngine.Reading(""));
@@ -72,11 +62,11 @@ public class ImportPipelineTests
     {
         using var root = new TestRoot();
         var catalog = root.OpenCatalog();
-        var letter = AddScan(root, catalog, "letter 1931.jpg", ItemKind.Letter);
+        var letter = root.AddScan(catalog, "letter 1931.jpg", ItemKind.Letter);
         catalog.SaveCorrectedText(letter, "Dearest Anna, married 3 June 1924.");
         catalog.SetOcrStatus(letter, OcrStatus.Failed);
-        var photo = AddScan(root, catalog, "unknown.jpg");
-        AddScan(root, catalog, "done.jpg", status: OcrStatus.Done);
+        var photo = root.AddScan(catalog, "unknown.jpg");
+        root.AddScan(catalog, "done.jpg", status: OcrStatus.Done);
         var pipeline = new ImportPipeline(catalog, ScriptedEngine.Reading("Dearest Amna, married 3 June 1924.", 0.9, new UncertainWord("Amna", "Anna")));
         var read = new List<long>();
         pipeline.ItemRecognized += id => { lock (read) read.Add(id); };
@@ -100,7 +90,7 @@ public class ImportPipelineTests
     {
         using var root = new TestRoot();
         var catalog = root.OpenCatalog();
-        var id = AddScan(root, catalog, "0042.jpg");
+        var id = root.AddScan(catalog, "0042.jpg");
         var pipeline = new ImportPipeline(catalog, ScriptedEngine.Reading("1931"));
 
         await pipeline.RecognizeOneAsync(id);
@@ -115,9 +105,9 @@ public class ImportPipelineTests
     {
         using var root = new TestRoot();
         var catalog = root.OpenCatalog();
-        var a = AddScan(root, catalog, "a.jpg");
-        var b = AddScan(root, catalog, "b.jpg");
-        var c = AddScan(root, catalog, "c.jpg");
+        var a = root.AddScan(catalog, "a.jpg");
+        var b = root.AddScan(catalog, "b.jpg");
+        var c = root.AddScan(catalog, "c.jpg");
 
         await new ImportPipeline(catalog, new ScriptedEngine("off", _ => throw new InvalidOperationException(), available: false)).RecognizeOneAsync(a);
         var failing = new ImportPipeline(catalog, new ScriptedEngine("bad", _ => new OcrResult { Engine = "bad", Error = "no language pack" }));

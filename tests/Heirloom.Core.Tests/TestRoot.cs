@@ -1,5 +1,7 @@
 using Heirloom.Core;
+using Heirloom.Core.Import;
 using Heirloom.Core.Licensing;
+using Heirloom.Core.Models;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -25,6 +27,17 @@ public sealed class TestRoot : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         System.IO.File.WriteAllText(path, content);
         return path;
+    }
+
+    /// <summary>Writes a scan under the root and catalogues it with its hash and size, as an import would.</summary>
+    public long AddScan(Catalog.Catalog catalog, string name, ItemKind kind = ItemKind.Unknown, OcrStatus status = OcrStatus.Pending)
+    {
+        var path = File(name, "scan of " + name);
+        return catalog.AddItem(new ArchiveItem
+        {
+            Path = path, FileName = Path.GetFileName(path), Kind = kind, OcrStatus = status,
+            Sha256 = ImageTools.Sha256Of(path), FileSize = new FileInfo(path).Length
+        });
     }
 
     public void Dispose()
