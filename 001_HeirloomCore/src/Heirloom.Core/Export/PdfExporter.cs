@@ -124,10 +124,16 @@ public static class PdfExporter
         Wrt("5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>\nendobj\n");
 
         offsets.Add(fs.Position);
+        string space = Book.JpegInfo.Read(imageBytes)?.Components switch
+        {
+            1 => "/DeviceGray",
+            4 => "/DeviceCMYK /Decode [1 0 1 0 1 0 1 0]",
+            _ => "/DeviceRGB",
+        };
         Wrt(string.Format(System.Globalization.CultureInfo.InvariantCulture,
-            "6 0 obj\n<< /Type /XObject /Subtype /Image /Width {0} /Height {1} /ColorSpace /DeviceRGB " +
+            "6 0 obj\n<< /Type /XObject /Subtype /Image /Width {0} /Height {1} /ColorSpace {3} " +
             "/BitsPerComponent 8 /Filter /DCTDecode /Length {2} >>\nstream\n",
-            w, h, imageBytes.Length));
+            w, h, imageBytes.Length, space));
         WrtBytes(imageBytes);
         Wrt("\nendstream\nendobj\n");
 
