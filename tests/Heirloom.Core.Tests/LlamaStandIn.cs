@@ -1,6 +1,5 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using Heirloom.Core.Ocr;
 
 namespace Heirloom.Core.Tests;
 
@@ -15,7 +14,7 @@ public sealed class LlamaStandIn : IDisposable
 
     public LlamaStandIn(string model)
     {
-        var port = FreePort();
+        var port = HandwritingOcrEngine.FreePort();
         Url = $"http://127.0.0.1:{port}";
         _process = Process.Start(new ProcessStartInfo(Executable, ["--host", "127.0.0.1", "--port", port.ToString(), "-m", model]))!;
         using var http = new HttpClient();
@@ -30,15 +29,6 @@ public sealed class LlamaStandIn : IDisposable
                 Thread.Sleep(200);
             }
         }
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static string Find()

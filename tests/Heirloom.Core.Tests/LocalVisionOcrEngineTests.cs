@@ -21,7 +21,7 @@ public class LocalVisionOcrEngineTests
     public void A_server_that_does_not_answer_is_unavailable_and_says_why()
     {
         using var root = new TestRoot();
-        var url = $"http://127.0.0.1:{LlamaStandIn.FreePort()}";
+        var url = $"http://127.0.0.1:{HandwritingOcrEngine.FreePort()}";
         var engine = new LocalVisionOcrEngine(new VisionSettings { BaseUrl = url });
 
         Assert.False(engine.IsAvailable);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Heirloom.Core.Delivery;
+using Heirloom.Core.Ocr;
 
 namespace Heirloom.Core.Tests;
 
@@ -24,7 +25,7 @@ public class ManifestClientTests
     [Fact]
     public async Task An_address_nothing_answers_falls_back_to_the_built_in_manifest()
     {
-        Environment.SetEnvironmentVariable("KINDRED_MANIFEST_URL", $"https://127.0.0.1:{LlamaStandIn.FreePort()}/models.json");
+        Environment.SetEnvironmentVariable("KINDRED_MANIFEST_URL", $"https://127.0.0.1:{HandwritingOcrEngine.FreePort()}/models.json");
         try
         {
             var m = await ManifestClient.GetAsync("0.1.0");
