@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Heirloom.Core.Backup;
 using Heirloom.Core.Licensing;
 using Heirloom.Core.Models;
@@ -62,6 +63,16 @@ public class BackupServiceTests
         Add(root, catalog, "b.jpg", "Dear Walter");
 
         Assert.Throws<InvalidDataException>(() => BackupService.StageRestore(root.File("photo.jpg")));
+        var damaged = Path.Combine(root.Dir, "damaged" + BackupService.Extension);
+        File.Copy(backup, damaged);
+        using (var zip = ZipFile.Open(damaged, ZipArchiveMode.Update))
+        {
+            zip.GetEntry("catalog.db")!.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("catalog.db").Open());
+            writer.Write("not a catalog");
+        }
+        Assert.ThrowsAny<Exception>(() => BackupService.StageRestore(damaged));
+        Assert.False(BackupService.RestorePending);
         BackupService.StageRestore(backup);
         BackupService.CancelPendingRestore();
         Assert.False(BackupService.RestorePending);

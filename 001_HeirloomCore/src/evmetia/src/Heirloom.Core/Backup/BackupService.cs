@@ -169,23 +169,32 @@ public static class BackupService
         if (Directory.Exists(PendingDir)) Directory.Delete(PendingDir, recursive: true);
         Directory.CreateDirectory(PendingDir);
 
-        ZipFile.ExtractToDirectory(path, PendingDir);
-
-        // Prove the catalog inside opens and passes a check before anyone
-        // trusts it with the working catalog.
-        string ext = Path.Combine(PendingDir, "catalog.db");
-        var conn0 = new SqliteConnectionStringBuilder { DataSource = ext, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString();
-        using (var conn = new SqliteConnection(conn0))
+        try
         {
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = "PRAGMA quick_check;";
-            if (!string.Equals(cmd.ExecuteScalar() as string, "ok", StringComparison.OrdinalIgnoreCase))
+            ZipFile.ExtractToDirectory(path, PendingDir);
+
+            // Prove the catalog inside opens and passes a check before anyone
+            // trusts it with the working catalog.
+            string ext = Path.Combine(PendingDir, "catalog.db");
+            var conn0 = new SqliteConnectionStringBuilder { DataSource = ext, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString();
+            using (var conn = new SqliteConnection(conn0))
             {
-                conn.Close();
-                Directory.Delete(PendingDir, recursive: true);
-                throw new InvalidDataException("The catalog inside that backup is damaged and can't be restored.");
+                conn.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "PRAGMA quick_check;";
+                if (!string.Equals(cmd.ExecuteScalar() as string, "ok", StringComparison.OrdinalIgnoreCase))
+                {
+                    conn.Close();
+                    Directory.Delete(PendingDir, recursive: true);
+                    throw new InvalidDataException("The catalog inside that backup is damaged and can't be restored.");
+                }
             }
+        }
+        catch
+        {
+            // Leave nothing half-checked behind for the next launch to apply.
+            CancelPendingRestore();
+            throw;
         }
 
         File.WriteAllText(Path.Combine(PendingDir, "source.txt"), path);
