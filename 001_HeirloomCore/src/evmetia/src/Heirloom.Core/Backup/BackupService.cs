@@ -183,11 +183,7 @@ public static class BackupService
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = "PRAGMA quick_check;";
                 if (!string.Equals(cmd.ExecuteScalar() as string, "ok", StringComparison.OrdinalIgnoreCase))
-                {
-                    conn.Close();
-                    Directory.Delete(PendingDir, recursive: true);
                     throw new InvalidDataException("The catalog inside that backup is damaged and can't be restored.");
-                }
             }
         }
         catch
