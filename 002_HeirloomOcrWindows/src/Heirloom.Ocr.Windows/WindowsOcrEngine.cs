@@ -16,11 +16,11 @@ namespace Heirloom.Ocr.Windows;
 /// 10/11 box. Same interface the (optional) CLI tesseract engine implements, so the import
 /// pipeline, the OCR pane, and the provider abstraction all reach one implementation.
 ///
-/// Built around DECISIONS #9's shape: <b>available when the language pack is installed</b>.
+/// <b>Available when the language pack is installed</b>.
 /// When it isn't — LTSC/Server and non-Microsoft systems, or just no pack — the engine
 /// reports itself unavailable and the import pipeline leaves pages scanned-no-text with a
 /// clear note, which is exactly what the OCR pane's on-demand engine acquisition
-/// (gate 4e-ii-iii) exists for. Never a crash, always a reason.
+/// exists for. Never a crash, always a reason.
 /// </summary>
 [SupportedOSPlatform("windows10.0.17763.0")]
 public sealed class WindowsOcrEngine : IOcrEngine
@@ -79,7 +79,7 @@ public sealed class WindowsOcrEngine : IOcrEngine
 
     /// <summary>
     /// Recognize with a small prep LADDER (None/Enhanced/Threshold → up to 3 attempts),
-    /// keeping the richest result. JUSTIFIED against DECISIONS #9: batch OCR over ~2,500
+    /// keeping the richest result. Batch OCR over ~2,500
     /// scanned pages needs bounded time-per-page. The runtime is mostly per-call fixed
     /// cost (measured: upscale/threshold barely move the needle), so the ladder ALSO
     /// short-circuits: stop when the first pass already yields a real (long) result.

@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 namespace Heirloom.Core.Backup;
 
 /// <summary>
-/// Archive backup and restore (ARCHIVE-006). A backup is a single zip holding a
+/// Archive backup and restore. A backup is a single zip holding a
 /// CONSISTENT copy of the catalog (taken with SQLite's own online backup, so it's
 /// safe while the app is running), plus the small settings files and a manifest.
 /// Thumbnails are optional — they're derivable, and skipping them keeps the zip
@@ -314,7 +314,7 @@ public static class BackupService
                 ? File.ReadAllText(Path.Combine(PendingDir, "source.txt")).Trim() : "a backup";
             Directory.Delete(PendingDir, recursive: true);
 
-            // Point the archive at this machine's thumbnails (ADOPT-002) — the
+            // Point the archive at this machine's thumbnails — the
             // backup's cached paths are stale here.
             new Catalog.Catalog(HeirloomPaths.CatalogFile).RepointThumbnails(HeirloomPaths.ThumbnailDir);
 
