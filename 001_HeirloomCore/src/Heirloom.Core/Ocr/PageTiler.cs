@@ -5,12 +5,12 @@ using Heirloom.Core.Import;
 namespace Heirloom.Core.Ocr;
 
 /// <summary>
-/// Ponica stranica u preklopljene tajle pa vision/OCR radi na nivou
-/// koji mu odgovara.
+/// Cuts a page into overlapping tiles, so the vision/OCR reader works at the
+/// scale that suits it.
 /// </summary>
 public static class PageTiler
 {
-    /// <summary>Rezolucija image enkodera.</summary>
+    /// <summary>The image encoder's resolution.</summary>
     public const int EncoderEdge = 896;
 
     public static TileLayout Plan(
@@ -21,7 +21,7 @@ public static class PageTiler
         int columns = 0)
     {
         if (columns < 1)
-            columns = Math.Max(1, (int)Math.Ceiling(width / ((double)EncoderEdge * maxSqueeze)));
+            columns = Math.Max(1, (int)Math.Ceiling(width / (EncoderEdge * maxSqueeze)));
 
         int tileWidth = (int)Math.Ceiling((double)(width + (columns - 1) * overlap) / columns);
         int stride    = Math.Max(1, tileHeight - overlap);
@@ -56,12 +56,12 @@ public static class PageTiler
         var (gray, grayStride, _) = ImageTools.ToGray(src);
         var tiles = new List<PageTile>();
 
-        for (int o = 0; o < layout.Rows; o++)
+        for (int row = 0; row < layout.Rows; row++)
         {
-            for (int p = 0; p < layout.Columns; p++)
+            for (int col = 0; col < layout.Columns; col++)
             {
-                int tileX = Math.Min(p * strideX, Math.Max(0, width - layout.TileWidth));
-                int tileY = Math.Min(o * strideY, Math.Max(0, height - tileHeight));
+                int tileX = Math.Min(col * strideX, Math.Max(0, width - layout.TileWidth));
+                int tileY = Math.Min(row * strideY, Math.Max(0, height - tileHeight));
                 int tileW = Math.Min(layout.TileWidth, width - tileX);
                 int tileH = Math.Min(tileHeight, height - tileY);
 
@@ -70,9 +70,9 @@ public static class PageTiler
                     bool blank = IsBlankTile(gray, grayStride, tileX, tileY, tileW, tileH);
                     if (!(skipBlank && blank))
                     {
-                        string file = Path.Combine(workDir, $"tile{tiles.Count + 1:D2}_r{o + 1}c{p + 1}.jpg");
+                        string file = Path.Combine(workDir, $"tile{tiles.Count + 1:D2}_r{row + 1}c{col + 1}.jpg");
                         ImageTools.SaveJpeg(ImageTools.Crop(src, tileX, tileY, tileW, tileH), file, 92);
-                        tiles.Add(new PageTile(file, o + 1, p + 1, tileX, tileY, tileW, tileH, blank));
+                        tiles.Add(new PageTile(file, row + 1, col + 1, tileX, tileY, tileW, tileH, blank));
                     }
                 }
             }
@@ -82,8 +82,8 @@ public static class PageTiler
     }
 
     /// <summary>
-    /// Bijeli ili skoro bijeli tajl: standardna devijacija piksela &lt; 4,
-    /// ili skoro bez rubova i tamnih piksela. Brzo (svaki drugi piksel).
+    /// A white or nearly white tile: pixel standard deviation &lt; 4,
+    /// or almost no edges and dark pixels. Fast (every other pixel).
     /// </summary>
     public static bool IsBlankTile(byte[] gray, int stride, int x0, int y0, int tw, int th)
     {
@@ -106,12 +106,12 @@ public static class PageTiler
         if (n == 0) return true;
 
         double mean = (double)sum / n;
-        double std = (double)sum2 / n - mean * mean;
-        if (Math.Sqrt(Math.Max(0.0, std)) < 4.0)
+        double variance = (double)sum2 / n - mean * mean;
+        if (Math.Sqrt(Math.Max(0.0, variance)) < 4.0)
             return true;
 
-        int sax = 0, die = 0;
-        double lowCut = mean - 22, highCut = mean - 35;
+        int edges = 0, dark = 0;
+        double darkOnEdge = mean - 22, darkOffEdge = mean - 35;
         for (int y = y0 + 2; y < yEnd; y += 2)
         {
             int row = y * stride;
@@ -120,32 +120,32 @@ public static class PageTiler
             for (int x = x0 + 2; x < xEnd; x += 2)
             {
                 byte v  = gray[row + x];
-                int dfix = Math.Abs(gray[row + x + 1] - gray[row + x - 1]);
-                int duv = Math.Abs(gray[r1 + x] - gray[r0 + x]);
-                if (dfix + duv >= 22)
+                int dx = Math.Abs(gray[row + x + 1] - gray[row + x - 1]);
+                int dy = Math.Abs(gray[r1 + x] - gray[r0 + x]);
+                if (dx + dy >= 22)
                 {
-                    sax++;
-                    if (v < lowCut) die++;
+                    edges++;
+                    if (v < darkOnEdge) dark++;
                 }
-                else if (v < highCut)
+                else if (v < darkOffEdge)
                 {
-                    die++;
+                    dark++;
                 }
             }
         }
-        double contrast = (double)sax / n;
-        double outline = (double)die / n;
-        return contrast < 0.002 && outline < 0.001;
+        double edgeShare = (double)edges / n;
+        double darkShare = (double)dark / n;
+        return edgeShare < 0.002 && darkShare < 0.001;
     }
 
-    /// <summary>Bijeli ili skoro bijeli tajl cijele slike.</summary>
+    /// <summary>A white or nearly white tile, over the whole image.</summary>
     public static bool IsBlankTile(BitmapSource tile)
     {
         var (gray, width, height) = ImageTools.ToGray(tile);
         return IsBlankTile(gray, width, 0, 0, width, height);
     }
 
-    /// <summary>Briše datoteke tajlova.</summary>
+    /// <summary>Deletes the tile files.</summary>
     public static void Cleanup(IEnumerable<PageTile> tiles)
     {
         foreach (var t in tiles)

@@ -1,7 +1,7 @@
 namespace Heirloom.Core.Ocr;
 
 /// <summary>
-/// Odgovor jednog OCR-a za jedan tajl: kako se tajl nalazi na stranici
-/// i šta je pročitano.
+/// One reader's answer for one tile: where the tile sits on the page
+/// and what was read.
 /// </summary>
 public sealed record TileText(PageTile Tile, IReadOnlyList<string> Lines);
