@@ -49,12 +49,12 @@ public static partial class TileMerger
 
             if (i < VerticalWindow && baseCount > 0)
             {
-                var rebuilt = false;
+                var matched = false;
                 for (var j = baseCount - 1; j >= lowest; j--)
                 {
-                    if (IsSameLine(page[j], line, out var exactRebuild))
+                    if (IsSameLine(page[j], line, out var exact))
                     {
-                        if (!exactRebuild)
+                        if (!exact)
                         {
                             CollectDisagreements(page[j], line, uncertain);
                         }
@@ -63,11 +63,11 @@ public static partial class TileMerger
                         {
                             page[j] = line;
                         }
-                        rebuilt = true;
+                        matched = true;
                         break;
                     }
                 }
-                if (rebuilt)
+                if (matched)
                 {
                     continue;
                 }
