@@ -145,12 +145,12 @@ public sealed class WindowsOcrEngine : IOcrEngine
     {
         var file = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(imagePath));
         using var stream = await file.OpenAsync(FileAccessMode.Read);
-        var barDecoder = await BitmapDecoder.CreateAsync(stream);
+        var decoder = await BitmapDecoder.CreateAsync(stream);
         var maxDim = OcrEngine.MaxImageDimension;
 
         var transform = new BitmapTransform();
-        var w = barDecoder.PixelWidth;
-        var h = barDecoder.PixelHeight;
+        var w = decoder.PixelWidth;
+        var h = decoder.PixelHeight;
         if (w > maxDim || h > maxDim)
         {
             var scale = Math.Min((double)maxDim / w, (double)maxDim / h);
@@ -160,7 +160,7 @@ public sealed class WindowsOcrEngine : IOcrEngine
 
         // Respect EXIF orientation and color-manage to sRGB so rotated or
         // profiled scans reach the recognizer upright and in the expected color space.
-        using var bitmap = await barDecoder.GetSoftwareBitmapAsync(
+        using var bitmap = await decoder.GetSoftwareBitmapAsync(
             BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform,
             ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb);
 

@@ -175,9 +175,9 @@ public static class BackupService
 
             // Prove the catalog inside opens and passes a check before anyone
             // trusts it with the working catalog.
-            string ext = Path.Combine(PendingDir, "catalog.db");
-            var conn0 = new SqliteConnectionStringBuilder { DataSource = ext, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString();
-            using (var conn = new SqliteConnection(conn0))
+            string stagedCatalog = Path.Combine(PendingDir, "catalog.db");
+            var connectionString = new SqliteConnectionStringBuilder { DataSource = stagedCatalog, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString();
+            using (var conn = new SqliteConnection(connectionString))
             {
                 conn.Open();
                 using var cmd = conn.CreateCommand();
@@ -255,9 +255,9 @@ public static class BackupService
             if (File.Exists(savedCatalog))
             {
                 string clean = Path.Combine(safetyDir, "catalog-clean.db");
-                var hadOpen = new Catalog.Catalog(savedCatalog);
-                hadOpen.BackupTo(clean);
-                var stats = hadOpen.Stats();
+                var setAside = new Catalog.Catalog(savedCatalog);
+                setAside.BackupTo(clean);
+                var stats = setAside.Stats();
                 SqliteConnection.ClearAllPools();
 
                 if (stats.Items > 0)

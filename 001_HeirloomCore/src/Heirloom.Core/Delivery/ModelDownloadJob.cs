@@ -85,7 +85,7 @@ public sealed class ModelDownloadJob : Job
         var totalBytes = items.Sum(i => i.size);
         long completed = 0, transferredThisRun = 0;
         var sw = Stopwatch.StartNew();
-        void Report2(long totalDone, long thisRun, string note)
+        void ReportTransfer(long totalDone, long thisRun, string note)
         {
             var speed = sw.Elapsed.TotalSeconds > 2 ? thisRun / sw.Elapsed.TotalSeconds : 0;
             var eta = speed > 0 ? (int)((totalBytes - totalDone) / speed) : 0;
@@ -108,7 +108,7 @@ public sealed class ModelDownloadJob : Job
                 (have, newThisFile) =>
                 {
                     var note = item.label;
-                    Report2(completedBefore + have, transferredThisRun + newThisFile, note);
+                    ReportTransfer(completedBefore + have, transferredThisRun + newThisFile, note);
                 }, ct).ConfigureAwait(false);
             transferredThisRun += dl;
             completed += item.size;
