@@ -25,37 +25,37 @@ public static class GedcomExporter
         sb.AppendLine($"1 DATE {DateTime.UtcNow:dd MMM yyyy}".ToUpperInvariant());
 
         var people = catalog.ListPeople();
-        var srcN = 0;
-        var sources = new StringBuilder();
+        var mediaN = 0;
+        var media = new StringBuilder();
         foreach (var p in people)
         {
             sb.AppendLine($"0 @I{p.Id}@ INDI");
             sb.AppendLine($"1 NAME {NameToGedcom(p.Name)}");
-            if (!string.IsNullOrWhiteSpace(p.Notes)) WriteNote(sb, 1, p.Notes!);
+            if (!string.IsNullOrWhiteSpace(p.Notes)) WriteNote(sb, 1, p.Notes);
 
             foreach (var item in catalog.ItemsForPerson(p.Id))
             {
-                srcN++;
-                sb.AppendLine($"1 OBJE @M{srcN}@");
-                sources.AppendLine($"0 @M{srcN}@ OBJE");
-                sources.AppendLine($"1 FILE {item.Path}");
-                sources.AppendLine($"2 FORM {Path.GetExtension(item.Path).TrimStart('.').ToLowerInvariant()}");
-                sources.AppendLine($"2 TITL {Escape(string.IsNullOrWhiteSpace(item.Title) ? item.FileName : item.Title)}");
+                mediaN++;
+                sb.AppendLine($"1 OBJE @M{mediaN}@");
+                media.AppendLine($"0 @M{mediaN}@ OBJE");
+                media.AppendLine($"1 FILE {item.Path}");
+                media.AppendLine($"2 FORM {Path.GetExtension(item.Path).TrimStart('.').ToLowerInvariant()}");
+                media.AppendLine($"2 TITL {Escape(string.IsNullOrWhiteSpace(item.Title) ? item.FileName : item.Title)}");
 
                 var dates = catalog.DatesForItem(item.Id);
                 if (dates.Count > 0)
-                    sources.AppendLine("1 DATE " + string.Join("; ", dates.Select(d => DateExtractor.Pretty(d.Value))));
+                    media.AppendLine("1 DATE " + string.Join("; ", dates.Select(d => DateExtractor.Pretty(d.Value))));
 
                 if (includeTranscriptions)
                 {
                     var t = catalog.GetTranscription(item.Id);
                     if (t != null && !string.IsNullOrWhiteSpace(t.Text))
-                        WriteNote(sources, 1, (t.Corrected ? "" : "[auto-transcribed, unverified]\n") + t.Text);
+                        WriteNote(media, 1, (t.Corrected ? "" : "[auto-transcribed, unverified]\n") + t.Text);
                 }
             }
         }
 
-        sb.Append(sources);
+        sb.Append(media);
         sb.AppendLine("0 TRLR");
         File.WriteAllText(outPath, sb.ToString(), new UTF8Encoding(false));
     }

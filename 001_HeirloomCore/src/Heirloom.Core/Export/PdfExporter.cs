@@ -96,32 +96,32 @@ public static class PdfExporter
 
         using var fs = File.Create(destPdfPath);
 
-        void Wrt(string text) => fs.Write(Encoding.ASCII.GetBytes(text));
+        void Write(string text) => fs.Write(Encoding.ASCII.GetBytes(text));
 
-        void WrtBytes(byte[] bytes) => fs.Write(bytes);
+        void WriteBytes(byte[] bytes) => fs.Write(bytes);
 
         var offsets = new List<long>();
 
         // Header
-        Wrt("%PDF-1.4\n%âãÏÓ\n");
+        Write("%PDF-1.4\n%âãÏÓ\n");
         offsets.Add(fs.Position);
-        Wrt("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+        Write("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
         offsets.Add(fs.Position);
-        Wrt("2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n");
+        Write("2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n");
 
         offsets.Add(fs.Position);
-        Wrt(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+        Write(string.Format(System.Globalization.CultureInfo.InvariantCulture,
             "3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {0} {1}] " +
             "/Contents 4 0 R /Resources << /ProcSet [/PDF /Text /ImageC] /Font << /F1 5 0 R >> /XObject << /Im0 6 0 R >> >> >>\nendobj\n",
             w, h));
 
         offsets.Add(fs.Position);
-        Wrt($"4 0 obj\n<< /Length {contentBytes.Length} >>\nstream\n");
-        WrtBytes(contentBytes);
-        Wrt("\nendstream\nendobj\n");
+        Write($"4 0 obj\n<< /Length {contentBytes.Length} >>\nstream\n");
+        WriteBytes(contentBytes);
+        Write("\nendstream\nendobj\n");
 
         offsets.Add(fs.Position);
-        Wrt("5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>\nendobj\n");
+        Write("5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>\nendobj\n");
 
         offsets.Add(fs.Position);
         string space = Book.JpegInfo.Read(imageBytes)?.Components switch
@@ -130,27 +130,27 @@ public static class PdfExporter
             4 => "/DeviceCMYK /Decode [1 0 1 0 1 0 1 0]",
             _ => "/DeviceRGB",
         };
-        Wrt(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+        Write(string.Format(System.Globalization.CultureInfo.InvariantCulture,
             "6 0 obj\n<< /Type /XObject /Subtype /Image /Width {0} /Height {1} /ColorSpace {3} " +
             "/BitsPerComponent 8 /Filter /DCTDecode /Length {2} >>\nstream\n",
             w, h, imageBytes.Length, space));
-        WrtBytes(imageBytes);
-        Wrt("\nendstream\nendobj\n");
+        WriteBytes(imageBytes);
+        Write("\nendstream\nendobj\n");
 
         // Info dictionary
         offsets.Add(fs.Position);
         string title = EscapePdfString(string.IsNullOrWhiteSpace(item.Title) ? item.FileName : item.Title);
         string nowStr = DateTime.UtcNow.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
-        Wrt($"7 0 obj\n<< /Title ({title}) /Producer (Kindred Ink Family Archive) /Creator (Kindred Ink) /CreationDate (D:{nowStr}Z) >>\nendobj\n");
+        Write($"7 0 obj\n<< /Title ({title}) /Producer (Kindred Ink Family Archive) /Creator (Kindred Ink) /CreationDate (D:{nowStr}Z) >>\nendobj\n");
 
         long xrefPos = fs.Position;
-        Wrt($"xref\n0 {(offsets.Count + 1)}\n");
-        Wrt("0000000000 65535 f \n");
+        Write($"xref\n0 {offsets.Count + 1}\n");
+        Write("0000000000 65535 f \n");
         foreach (long o in offsets)
-            Wrt($"{o:D10} 00000 n \n");
+            Write($"{o:D10} 00000 n \n");
 
-        Wrt($"trailer\n<< /Size {(offsets.Count + 1)} /Root 1 0 R /Info 7 0 R >>\n");
-        Wrt($"startxref\n{xrefPos}\n%%EOF\n");
+        Write($"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R /Info 7 0 R >>\n");
+        Write($"startxref\n{xrefPos}\n%%EOF\n");
     }
 
     private static string EscapePdfString(string text)

@@ -61,7 +61,7 @@ public static class KeepsakeBook
       foreach (var directory in directories.Where(Directory.Exists))
       {
         var candidate = Path.Combine(directory, name);
-        var included = File.Exists(candidate)
+        var found = File.Exists(candidate)
           ? candidate
           : Directory.EnumerateFiles(directory, name, new EnumerationOptions
           {
@@ -69,7 +69,7 @@ public static class KeepsakeBook
             MatchCasing = MatchCasing.CaseInsensitive,
             IgnoreInaccessible = true
           }).FirstOrDefault();
-        if (included != null && TrueTypeFont.TryLoad(included) is { Embeddable: true } loaded) return loaded;
+        if (found != null && TrueTypeFont.TryLoad(found) is { Embeddable: true } loaded) return loaded;
       }
 
     throw new InvalidOperationException("Couldn't find a font to set the book in. Windows' own Georgia or Times New Roman font is missing.");
@@ -157,8 +157,8 @@ public static class KeepsakeBook
     // nothing is left holding the name of a book that didn't finish and
     // cancelling leaves nothing at all.
     var full = Path.GetFullPath(path);
-    var created = Path.GetDirectoryName(full);
-    if (!string.IsNullOrEmpty(created)) Directory.CreateDirectory(created);
+    var directory = Path.GetDirectoryName(full);
+    if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
     var partial = path + ".partial";
     pdf.Save(partial, options.Title.Trim().Length > 0 ? options.Title.Trim() : "Our Family Letters", "Kindred Ink");
     File.Move(partial, path, overwrite: true);
@@ -336,7 +336,7 @@ public static class KeepsakeBook
         if (e.Text.Length > 0) Add(null, e.Text, BodyStyle);
         if (e.BackText is { } back) Add("Written on the back", back, BodyStyle);
         if (options.IncludeTranslations && e.Translation is { Length: > 0 } t)
-          Add(e.TranslationLanguage is { Length: > 0 } page ? $"In English (from {page})" : "In English", t, BodyStyle);
+          Add(e.TranslationLanguage is { Length: > 0 } language ? $"In English (from {language})" : "In English", t, BodyStyle);
       }
       if (options.IncludeNotes && e.Notes.Length > 0) Add("Notes", e.Notes, new Style(bodyItalic, BodySize, Soft, BodyLine, 6));
       if (runs.Count == 0 && e.People.Count > 0) Add(null, $"With {List(e.People)}.", new Style(bodyItalic, BodySize, Soft, BodyLine, 6));
@@ -495,8 +495,8 @@ public static class KeepsakeBook
       if (span != null) Text(p, span, this.title, 15, Accent, 0, y, "center", W);
 
       // The book's first photograph, matted in white, sits on the cover.
-      if (entries.FirstOrDefault(e => e.Item.Kind == ItemKind.Photo) is { } extra
-        && Picture(pdf, load, extra.Item.Path, 1400) is { } picture)
+      if (entries.FirstOrDefault(e => e.Item.Kind == ItemKind.Photo) is { } photo
+        && Picture(pdf, load, photo.Item.Path, 1400) is { } picture)
       {
         var maxW = W * 0.36;
         var maxH = H * 0.2;
@@ -528,7 +528,7 @@ public static class KeepsakeBook
     public void DrawDedication(PdfPage p, string text)
     {
       var lines = text.Trim().Replace("\r\n", "\n").Split('\n').SelectMany(l => Wrap(l, titleItalic, 17, width - 200)).Count();
-      var y = height * 0.62 + lines * 26 / 2 - 18;
+      var y = height * 0.62 + lines * RowHeight / 2 - 18;
       Centered(p, text.Trim(), titleItalic, 17, Ink, RowHeight, 100, y, width - 200);
     }
 
