@@ -282,7 +282,7 @@ public static class FolderRelinker
                    && !IsUnder(d, common))
                 common = ParentDir(common) ?? "";
         }
-        return common.Length > 0 ? common : (list[0]);
+        return common.Length > 0 ? common : list[0];
     }
 }
 

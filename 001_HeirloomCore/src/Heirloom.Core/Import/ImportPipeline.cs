@@ -253,8 +253,7 @@ public sealed class ImportPipeline
         // a photo already read doesn't need reading again unless re-runs are asked for
         var current = _catalog.GetItem(itemId);
         if (current == null) return;
-        var skip = !force && current.OcrStatus is OcrStatus.Done or OcrStatus.Skipped;
-        if (skip) return;
+        if (!force && current.OcrStatus is OcrStatus.Done or OcrStatus.Skipped) return;
         if (!_ocr.IsAvailable) { _catalog.SetOcrStatus(itemId, OcrStatus.Skipped); return; }
         if (!File.Exists(current.Path))
         {

@@ -183,7 +183,6 @@ public sealed class LocalVisionOcrEngine : IOcrEngine
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromSeconds(Math.Max(30, _settings.TimeoutSeconds)));
 
-            var sw = System.Diagnostics.Stopwatch.StartNew();
             using var response = await Http.PostAsJsonAsync(
                 _settings.BaseUrl + "/v1/chat/completions", request, cts.Token).ConfigureAwait(false);
 
