@@ -16,8 +16,10 @@ public class CrashReporterTests
         Assert.Contains("Kindred Ink did not close normally", report);
         Assert.Contains("Imported 3 scans", report);
 
+        var kept = CrashReporter.Report(new IOException("disk full"), "backup", fatal: false);
         var fatal = CrashReporter.Report(new InvalidOperationException("catalog locked"), "import", fatal: true);
         Assert.Equal(fatal, CrashReporter.Start("1.0"));
+        Assert.Contains("disk full", File.ReadAllText(kept!));
         Assert.Contains("catalog locked", File.ReadAllText(fatal!));
 
         CrashReporter.Stop();

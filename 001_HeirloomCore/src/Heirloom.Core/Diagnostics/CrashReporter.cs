@@ -158,7 +158,7 @@ public static class CrashReporter
         try
         {
             Directory.CreateDirectory(CrashDir);
-            var path = Path.Combine(CrashDir, $"crash-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
+            var path = Path.Combine(CrashDir, $"crash-{DateTime.Now:yyyyMMdd-HHmmss-fffffff}.txt");
             var sb = new StringBuilder();
             sb.AppendLine("Kindred Ink crash report");
             sb.AppendLine($"When:      {DateTime.Now:u}");
