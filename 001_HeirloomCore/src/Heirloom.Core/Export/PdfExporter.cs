@@ -96,7 +96,7 @@ public static class PdfExporter
 
         using var fs = File.Create(destPdfPath);
 
-        void Write(string text) => fs.Write(Encoding.ASCII.GetBytes(text));
+        void Write(string text) => fs.Write(Encoding.Latin1.GetBytes(text));
 
         void WriteBytes(byte[] bytes) => fs.Write(bytes);
 
