@@ -10,9 +10,9 @@ public class TextRulesTests
     public void Names_come_from_salutations_kin_titles_and_known_people()
     {
         var names = NameExtractor.Extract(
-            "Dear Anna,\nUncle Walter and Mrs. Ellen Berg came by. We went to New York and the Post Office.\nLove, Karin Lind", ["Ellen Berg", "Oscar"]);
+            "Dear Anna,\nUncle Walter and Mrs. Ellen Berg came by. We went to New York and the Post Office.\nLove, Karin Lind\nOn Sunday John Smith called.", ["Ellen Berg", "Oscar"]);
 
-        Assert.Equal(["Ellen Berg", "Anna", "Karin Lind", "Walter"], names);
+        Assert.Equal(["Ellen Berg", "Anna", "Karin Lind", "Walter", "John Smith"], names);
         Assert.Empty(NameExtractor.Extract("  "));
     }
 

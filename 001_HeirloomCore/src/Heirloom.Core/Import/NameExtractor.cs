@@ -47,8 +47,14 @@ public static partial class NameExtractor
             foreach (Match m in rx.Matches(text)) Add(m.Groups[1].Value);
 
         // free-standing firstname surname pairs — the weakest of the structured contexts, so they
-        // run last; the stoplist below keeps places and institutions out
-        foreach (Match m in NamePairRx().Matches(text)) Add(m.Groups[1].Value);
+        // run last; the stoplist below keeps places and institutions out. A leading stopword
+        // ("Sunday John Smith") took the first name with it, so look again from the next word.
+        for (var m = NamePairRx().Match(text); m.Success;)
+        {
+            Add(m.Groups[1].Value);
+            var first = m.Value.Split()[0];
+            m = StopWords.Contains(first) ? NamePairRx().Match(text, m.Index + first.Length) : m.NextMatch();
+        }
 
         return results;
 
