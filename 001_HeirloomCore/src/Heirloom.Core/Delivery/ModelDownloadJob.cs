@@ -254,8 +254,11 @@ public sealed class ModelDownloadJob : Job
                         await dst.FlushAsync(ct).ConfigureAwait(false);
                         if (paused)
                         {
-                            // The file on disk is the checkpoint - once resumed, the next request picks up from it.
+                            // The file on disk is the checkpoint - once resumed, the next request picks up from it,
+                            // so the connection is let go for the pause.
                             dst.Close();
+                            await src.DisposeAsync().ConfigureAwait(false);
+                            response.Dispose();
                             Report(Done, Total, $"Paused · {label}");
                             await CheckpointAsync(ct).ConfigureAwait(false);
                             continue;
