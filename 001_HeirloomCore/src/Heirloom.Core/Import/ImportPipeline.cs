@@ -16,6 +16,7 @@ public sealed class ImportPipeline
 {
     private readonly Catalog.Catalog _catalog;
     private readonly IOcrEngine _ocr;
+    private readonly object _adding = new();
     private readonly Channel<(long ItemId, bool Force)> _ocrQueue =
         Channel.CreateUnbounded<(long, bool)>(new UnboundedChannelOptions { SingleReader = true });
 
@@ -133,7 +134,13 @@ public sealed class ImportPipeline
             OcrStatus = OcrStatus.Pending,
             ThumbnailPath = thumb
         };
-        var id = _catalog.AddItem(item);
+        long id;
+        lock (_adding)
+        {
+            // an identical copy another worker added while this one made its thumbnail
+            if (_catalog.FindBySha(sha) != null) return (null, false);
+            id = _catalog.AddItem(item);
+        }
 
         // dates guessed from the filename (scans are often named "Wedding 1924-06-03.jpg")
         var dates = DateExtractor.Extract(Path.GetFileNameWithoutExtension(info.Name), id);
