@@ -62,6 +62,10 @@ public class FolderTests
         Directory.CreateDirectory(drive);
         reloaded.RefreshWatchers();
         Assert.Null(reloaded.LastError);
+        File.Delete(FolderWatcher.FilePath);
+        Directory.CreateDirectory(FolderWatcher.FilePath);
+        Assert.True(reloaded.Add(scans));
+        Assert.Contains("watch.json", reloaded.LastError);
 
         LicenseAccess.CanWrite = () => false;
         Assert.Throws<LicenseException>(() => reloaded.Add(scans));

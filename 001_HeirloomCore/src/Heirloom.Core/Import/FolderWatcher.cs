@@ -95,7 +95,18 @@ public sealed class FolderWatcher : IDisposable
                     w.Created += (_, e) => Touch(e.FullPath);
                     w.Changed += (_, e) => Touch(e.FullPath);
                     w.Renamed += (_, e) => Touch(e.FullPath);
-                    w.Error += (_, e) => LastError = e.GetException().Message;
+                    w.Error += (_, e) =>
+                    {
+                        LastError = e.GetException().Message;
+                        // Events were lost or the watcher died: a fresh one sweeps the folder again,
+                        // or, if the folder is gone, waits for RefreshWatchers.
+                        lock (_lock)
+                        {
+                            if (!_watchers.Remove(folder)) return;
+                        }
+                        w.Dispose();
+                        Add(folder, save: false, sweep: true, keepIfMissing: true);
+                    };
                     w.EnableRaisingEvents = true;
                     _watchers[folder] = w;
                     startedWatching = true;
@@ -269,7 +280,7 @@ public sealed class FolderWatcher : IDisposable
             File.WriteAllText(FilePath, JsonSerializer.Serialize(Folders,
                 new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch { }
+        catch (Exception ex) { LastError = ex.Message; }
     }
 
     public void Dispose()
