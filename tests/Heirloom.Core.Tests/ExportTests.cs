@@ -1,3 +1,4 @@
+using System.Globalization;
 using Heirloom.Core.Export;
 using Heirloom.Core.Export.Book;
 using Heirloom.Core.Models;
@@ -28,10 +29,14 @@ public class ExportTests
         catalog.TagPerson(photo, catalog.EnsurePerson("Walter"));
         var file = Path.Combine(root.Dir, "family.ged");
 
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         GedcomExporter.Export(catalog, file);
+        CultureInfo.CurrentCulture = culture;
 
         var lines = File.ReadAllLines(file);
         Assert.Equal("0 HEAD", lines[0]);
+        Assert.Equal("1 DATE " + DateTime.UtcNow.ToString("dd MMM yyyy", CultureInfo.InvariantCulture).ToUpperInvariant(), lines[8]);
         Assert.Equal("0 TRLR", lines[^1]);
         Assert.Contains("1 NAME Anna Maria /Berg/", lines);
         Assert.Contains("1 NAME /Walter/", lines);

@@ -1,6 +1,7 @@
 using Heirloom.Core.Catalog;
 using Heirloom.Core.Import;
 using Heirloom.Core.Models;
+using System.Globalization;
 using System.Text;
 
 namespace Heirloom.Core.Export;
@@ -22,7 +23,7 @@ public static class GedcomExporter
         sb.AppendLine("2 VERS 5.5.1");
         sb.AppendLine("2 FORM LINEAGE-LINKED");
         sb.AppendLine("1 CHAR UTF-8");
-        sb.AppendLine($"1 DATE {DateTime.UtcNow:dd MMM yyyy}".ToUpperInvariant());
+        sb.AppendLine("1 DATE " + DateTime.UtcNow.ToString("dd MMM yyyy", CultureInfo.InvariantCulture).ToUpperInvariant());
 
         var people = catalog.ListPeople();
         var mediaN = 0;

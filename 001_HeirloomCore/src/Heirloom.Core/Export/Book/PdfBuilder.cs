@@ -200,7 +200,7 @@ public sealed class PdfBuilder
 
         int info = Reserve();
         Set(info, $"<< /Title {TextString(title)} /Creator {TextString(creator)} /Producer {TextString(creator)} " +
-                  $"/CreationDate (D:{DateTime.UtcNow:yyyyMMddHHmmss}Z) >>");
+                  $"/CreationDate (D:{DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)}Z) >>");
 
         using var fs = new FileStream(path, FileMode.Create, FileAccess.Write);
         var offsets = new long[_objects.Count];
